@@ -94,7 +94,7 @@ public sealed class ConnectionService
         // lapses.
         if (!string.IsNullOrEmpty(error))
         {
-            return new ConnectOutcome.Failed("Xero declined the connection: {0}.", error!);
+            return new ConnectOutcome.Denied("Xero declined the connection: {0}.", error!);
         }
 
         if (string.IsNullOrEmpty(code))
@@ -124,11 +124,11 @@ public sealed class ConnectionService
         {
             // HTTP 400/401 is invalid_grant, redirect mismatch, unauthorized_client, or a
             // wrong client secret.
-            return new ConnectOutcome.Failed(ex.XeroReference ?? ex.Message);
+            return new ConnectOutcome.GrantRefused(ex.VendorMessage ?? ex.Message);
         }
         catch (XeroApiException ex) when (ex.Fault == XeroFault.TimedOut)
         {
-            return new ConnectOutcome.Failed("Xero is busy finishing another connection; give it a moment, then open Connect again.");
+            return new ConnectOutcome.VendorUnavailable("Xero is busy finishing another connection; give it a moment, then open Connect again.");
         }
 
         // Read once, so the expiry and ConnectedAt share the same instant.
@@ -156,7 +156,7 @@ public sealed class ConnectionService
                 string.Equals(tenant.TenantId, _tenantId, StringComparison.OrdinalIgnoreCase));
             if (pinned is null)
             {
-                return new ConnectOutcome.Failed("the grant does not include the configured tenant {0}; connect that organisation in Xero and try again.", _tenantId);
+                return new ConnectOutcome.TenantNotChosen("the grant does not include the configured tenant {0}; connect that organisation in Xero and try again.", _tenantId);
             }
 
             tokens = tokens with { TenantId = pinned.TenantId, TenantName = pinned.TenantName };
@@ -168,7 +168,7 @@ public sealed class ConnectionService
             var chosen = ChooseTenant(organisations);
             if (chosen is null)
             {
-                return new ConnectOutcome.Failed(
+                return new ConnectOutcome.TenantNotChosen(
                     organisations.Count == 0
                         ? "Xero returned no organisation to connect; connect the panel in Xero and choose which organisation to share."
                         : "Xero shared {0} organisations with this panel; configure the organisation this panel should connect to.",

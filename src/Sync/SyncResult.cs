@@ -1,5 +1,3 @@
-using Renrelia.Hostpanel.Plugins.Xero.Diagnostics;
-
 namespace Renrelia.Hostpanel.Plugins.Xero.Sync;
 
 /// <summary>The result of asking for a document to be synchronized.</summary>

@@ -9,6 +9,20 @@ namespace Renrelia.Hostpanel.Plugins.Xero.Sync;
 /// </summary>
 public sealed class XeroSyncPendingException : Exception
 {
+    /// <summary>Creates the exception for one document left unfinished.</summary>
+    /// <param name="kind">The document kind.</param>
+    /// <param name="documentId">The document identifier.</param>
+    /// <param name="state">The state the record was left in.</param>
+    /// <param name="errorCode">The error recorded with it, or null.</param>
+    public XeroSyncPendingException(BillingDocumentKind kind, int documentId, SyncState state, string? errorCode)
+        : base($"The Xero sync of {kind} {documentId} is {state} ({errorCode ?? "no error"}).")
+    {
+        Kind = kind;
+        DocumentId = documentId;
+        State = state;
+        ErrorCode = errorCode;
+    }
+
     /// <summary>Gets the document kind.</summary>
     public BillingDocumentKind Kind { get; }
 

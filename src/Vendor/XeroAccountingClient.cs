@@ -456,7 +456,7 @@ public sealed class XeroAccountingClient
             throw new ArgumentException("An idempotency key is 1 to 128 characters.", nameof(idempotencyKey));
         }
 
-        var grant = await _tokens.GetAsync(ct) ?? throw new XeroApiException(XeroFault.Unauthorized);
+        var grant = await _tokens.GetAsync(ct) ?? throw new XeroApiException(XeroFault.NotConnected);
         // The body is serialised once, so a retry after a refused token sends the identical text
         // under the same idempotency key.
         string? json = payload is null ? null : JsonSerializer.Serialize<object?>(payload);
@@ -471,7 +471,7 @@ public sealed class XeroAccountingClient
         {
             // The refused token is passed along so the provider can tell which token was refused.
             grant = await _tokens.RefreshAfterRefusalAsync(grant.AccessToken, ct)
-                ?? throw new XeroApiException(XeroFault.Unauthorized);
+                ?? throw new XeroApiException(XeroFault.NotConnected);
 
             reply = await SendOnceAsync(method, path, json, idempotencyKey, grant, ct);
         }
