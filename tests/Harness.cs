@@ -23,11 +23,12 @@ internal sealed class Harness : IDisposable
         TimeProvider clock = time ?? TimeProvider.System;
         Xero = Program.StandInFrom(Configuration, clock, NullLogger.Instance);
         Store = new InMemoryPluginStore(clock);
+        Hook = new Interceptor(Xero);
         Host = new ExampleHost(documents ?? []);
         // Only a moving clock needs the internal constructor; everything else starts as the host starts it.
         Plugin = time is null
-            ? new XeroPlugin(Configuration, Store, new HandlerTransport(Xero), NullLogger<XeroPlugin>.Instance)
-            : new XeroPlugin(SettingsReader.Read(Configuration), XeroEndpoints.Production, new HandlerTransport(Xero), Store, time, NullLogger.Instance);
+            ? new XeroPlugin(Configuration, Store, new HandlerTransport(Hook), NullLogger<XeroPlugin>.Instance)
+            : new XeroPlugin(SettingsReader.Read(Configuration), XeroEndpoints.Production, new HandlerTransport(Hook), Store, time, NullLogger.Instance);
     }
 
     public IConfiguration Configuration { get; }
@@ -39,6 +40,9 @@ internal sealed class Harness : IDisposable
     public ExampleHost Host { get; }
 
     public XeroPlugin Plugin { get; }
+
+    /// <summary>Sits in front of the stand-in: records what reaches it and can answer in its place.</summary>
+    public Interceptor Hook { get; }
 
     public XeroOrganisation Demo => Xero.Organisations[0];
 
@@ -65,7 +69,7 @@ internal sealed class Harness : IDisposable
     }
 
     /// <summary>Starts a connection, consents at the stand-in, and follows its redirect to the callback.</summary>
-    public async Task<PluginReply> ConnectAsync(string consent = "")
+    public async Task<PluginReply> ConnectAsync(string consent = "&share=Demo%20Company")
     {
         PluginReply authorize = await CallAsync(PluginArea.Admin, "POST", "/connection/authorize");
         string url = JsonDocument.Parse(authorize.Body).RootElement.GetProperty("authorizeUrl").GetString()!;
@@ -99,6 +103,27 @@ internal sealed class Harness : IDisposable
             UpdatedAt = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero),
             Lines = [new BillingDocumentLine { LineId = 1, Description = "Web hosting", Quantity = 10, UnitPrice = 12m, TaxAmount = 24m, Taxes = [new BillingTaxLine { Name = "VAT", Rate = 20, Jurisdiction = "GB" }] }],
         };
+
+    internal sealed class Interceptor(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        /// <summary>Answers in the stand-in's place when it returns a reply; null passes the call on.</summary>
+        public Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage?>>? Answer { get; set; }
+
+        public List<string> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request.Method + " " + request.RequestUri!.Host + request.RequestUri.AbsolutePath);
+            HttpResponseMessage? answer = Answer is null ? null : await Answer(request, cancellationToken);
+            if (answer is null)
+            {
+                return await base.SendAsync(request, cancellationToken);
+            }
+
+            answer.RequestMessage = request;
+            return answer;
+        }
+    }
 
     public void Dispose()
     {
