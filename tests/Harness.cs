@@ -120,7 +120,7 @@ internal sealed class Harness : IDisposable
                 return await base.SendAsync(request, cancellationToken);
             }
 
-            answer.RequestMessage = request;
+            answer.RequestMessage ??= request;
             return answer;
         }
     }
