@@ -1,3 +1,4 @@
+using System.Globalization;
 using Hostpanel.Sdk.Plugins.Enums;
 
 namespace Renrelia.Hostpanel.Plugins.Xero.Sync;
@@ -15,7 +16,7 @@ public sealed class XeroSyncPendingException : Exception
     /// <param name="state">The state the record was left in.</param>
     /// <param name="errorCode">The error recorded with it, or null.</param>
     public XeroSyncPendingException(BillingDocumentKind kind, int documentId, SyncState state, string? errorCode)
-        : base($"The Xero sync of {kind} {documentId} is {state} ({errorCode ?? "no error"}).")
+        : base(string.Create(CultureInfo.InvariantCulture, $"The Xero sync of {kind} {documentId} is {state} ({errorCode ?? "no error"})."))
     {
         Kind = kind;
         DocumentId = documentId;
