@@ -53,9 +53,10 @@ public sealed class JobTests
         {
             PluginReply connected = await harness.ConnectAsync();
             Assert.Equal((200, "Xero is connected. You can close this window."), (connected.Status, Text(connected)));
-            // The same link again: its state is spent.
-            Assert.Equal(400, (await harness.CallAsync(PluginArea.Public, "GET", "/oauth/callback", "code=abc&state=forged")).Status);
-            Assert.Contains("invalid or expired", Text(await harness.CallAsync(PluginArea.Public, "GET", "/oauth/callback", "code=abc&state=forged")));
+            // A link whose state this panel never issued.
+            PluginReply forged = await harness.CallAsync(PluginArea.Public, "GET", "/oauth/callback", "code=abc&state=forged");
+            Assert.Equal(400, forged.Status);
+            Assert.Contains("invalid or expired", Text(forged));
         }
 
         using (var harness = new Harness())
@@ -234,7 +235,8 @@ public sealed class JobTests
         // A mismatched currency is terminal: recorded, not retried.
         BillingPayment euros = Payment with { Currency = "EUR" };
         await harness.SendAsync(BillingDocumentEventKind.PaymentReceived, Document(5) with { Payments = [euros] }, euros);
-        Assert.Equal(("failed", "currencyMismatch"), ((await RowAsync(harness, "/invoices/5/sync"))["state"], (await RowAsync(harness, "/invoices/5/sync"))["lastError"]));
+        JsonElementView mismatched = await RowAsync(harness, "/invoices/5/sync");
+        Assert.Equal(("failed", "currencyMismatch"), (mismatched["state"], mismatched["lastError"]));
 
         // A stale version is skipped.
         await harness.SendAsync(BillingDocumentEventKind.InvoiceIssued, Document(6, version: 3) with { Number = "NEW" });

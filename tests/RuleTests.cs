@@ -276,7 +276,8 @@ public sealed class SyncRules
         host.Gate.SetResult();
 
         // The refused page was read again from the kept cursor: 20 then 5 invoices, each once.
-        Assert.Equal(("done", 25), (Json(await running).GetProperty("phase").GetString(), Json(await running).GetProperty("documents").GetInt32()));
+        var finished = Json(await running);
+        Assert.Equal(("done", 25), (finished.GetProperty("phase").GetString(), finished.GetProperty("documents").GetInt32()));
         Assert.Equal(25, harness.Demo.Invoices.Count);
     }
 
