@@ -133,6 +133,14 @@ public sealed class JobTests
         JsonObject written = Assert.Single(harness.Demo.Invoices.Values);
         Assert.Equal(("HP-1001", "INV-1001", "AUTHORISED", 15m), ((string?)written["InvoiceNumber"], (string?)written["Reference"], (string?)written["Status"], (decimal)written["LineItems"]![0]!["UnitAmount"]!));
         Assert.Equal((string?)contact["ContactID"], (string?)written["Contact"]!["ContactID"]);
+
+        // Two later changes of the client, each noticed at version 2, both reach the contact.
+        foreach ((int id, string name) in new[] { (31, "Acme One"), (32, "Acme Two") })
+        {
+            BillingPayment paid = Payment with { PaymentId = id, Amount = 1m };
+            await harness.SendAsync(BillingDocumentEventKind.PaymentReceived, changed with { Client = changed.Client with { DisplayName = name }, Payments = [paid] }, paid);
+            Assert.Equal(name + " (HP-C7)", (string?)Assert.Single(harness.Demo.Contacts.Values)["Name"]);
+        }
     }
 
     [Fact]
@@ -183,6 +191,13 @@ public sealed class JobTests
         await harness.SendAsync(BillingDocumentEventKind.RefundIssued, withBoth, refund: backed);
         string hostNoteId = harness.Demo.CreditNotes.Values.Single(n => (string?)n["CreditNoteNumber"] == "HP-CN502")["CreditNoteID"]!.GetValue<string>();
         Assert.Contains(harness.Demo.Payments.Values, p => (string?)p["CreditNote"]?["CreditNoteID"] == hostNoteId && (decimal)p["Amount"]! == 10m);
+
+        // A discount line ahead of the last booked line takes no share from it: the note is the refund.
+        BillingDocument discounted = Document(1002) with { Lines = [Document(1002).Lines[0] with { LineId = 2, Quantity = 1, UnitPrice = -20m, TaxAmount = -4m }, .. Document(1002).Lines] };
+        await harness.SendAsync(BillingDocumentEventKind.InvoiceIssued, discounted);
+        await harness.SendAsync(BillingDocumentEventKind.RefundIssued, discounted with { Version = 2, Refunds = [refund] }, refund: refund);
+        JsonObject spread = harness.Demo.CreditNotes.Values.Single(n => (string?)n["CreditNoteNumber"] == "HP-1002-R41");
+        Assert.Equal(30m, spread["LineItems"]!.AsArray().Sum(line => (decimal)line!["UnitAmount"]!));
     }
 
     [Fact]

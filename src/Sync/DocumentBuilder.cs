@@ -117,12 +117,14 @@ public static class DocumentBuilder
             // refund.Amount. Example: 10.00 over three lines of 30 each gives 3.33, 3.33 and 10.00
             // - 6.66 = 3.34.
             decimal amount = last ? refund.Amount - remainder : Math.Round(refund.Amount * gross[index] / grossTotal, 2, MidpointRounding.AwayFromZero);
-            remainder += amount;
-            // Zero shares and lines with no positive gross get no credit line.
+            // Zero shares and lines with no positive gross get no credit line, and so take nothing
+            // from the remainder.
             if (amount == 0m || gross[index] <= 0m || index > lastBookedLine)
             {
                 continue;
             }
+
+            remainder += amount;
 
             // The invoice line's tax is scaled by the refunded fraction of its gross. Example: a
             // line of gross 110 with tax 10 and a share of 11 gives tax 1.00.

@@ -638,10 +638,11 @@ public sealed class InvoiceSyncService : IDisposable
         }
         if (!string.Equals(record.Fingerprint, fingerprint, StringComparison.Ordinal))
         {
-            // The marker combines the kind letter and the document id. For example, invoice 42
-            // gives "i42" and credit note 42 gives "c42", so their contact updates use different
-            // keys.
-            var marker = string.Create(CultureInfo.InvariantCulture, $"{(document.Kind == BillingDocumentKind.Invoice ? 'i' : 'c')}{document.DocumentId}");
+            // The marker combines the kind letter, the document id and the start of the new
+            // fingerprint. For example, invoice 42 gives "i42-..." and credit note 42 gives
+            // "c42-...", so their contact updates use different keys, and a second change seen at
+            // the same version is not taken for a replay of the first.
+            var marker = string.Create(CultureInfo.InvariantCulture, $"{(document.Kind == BillingDocumentKind.Invoice ? 'i' : 'c')}{document.DocumentId}-{fingerprint[..16]}");
             await _xero.UpdateContactAsync(record.ContactId, draft, IdempotencyKeys.ContactUpdate(clientId, marker, document.Version), ct);
             record = record with { Fingerprint = fingerprint };
             await _records.SaveContactAsync(clientId, record, ct);
