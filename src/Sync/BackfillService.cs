@@ -9,8 +9,7 @@ namespace Renrelia.Hostpanel.Plugins.Xero.Sync;
 
 /// <summary>
 /// Catches Xero up to everything already billed, page by page, so a job can
-/// finish inside one attempt and resume the next without reprocessing a page
-/// (REQUIREMENTS §18.4).
+/// finish inside one attempt and resume the next without reprocessing a page.
 /// </summary>
 public sealed class BackfillService : IDisposable
 {
@@ -181,7 +180,7 @@ public sealed class BackfillService : IDisposable
 /// <summary>
 /// Where the backfill is up to: which kind is being read, the next page's
 /// cursor and the running counts. Small by design — it is what lets the job be
-/// stopped and resumed without reprocessing (REQUIREMENTS §18.4).
+/// stopped and resumed without reprocessing.
 /// </summary>
 /// <param name="Phase">Which document kind is being read now.</param>
 /// <param name="Cursor">Continuation for the next page of that kind, or <c>null</c> at its start.</param>

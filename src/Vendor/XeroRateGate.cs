@@ -6,15 +6,14 @@ namespace Renrelia.Hostpanel.Plugins.Xero.Vendor;
 
 /// <summary>
 /// Paces callers with Xero's per-tenant limits (five concurrent calls, then a
-/// paused window), driven by the very responses that report those limits
-/// (REQUIREMENTS §18.4).
+/// paused window), driven by the very responses that report those limits.
 /// </summary>
 /// <remarks>
 /// <para>
 /// Xero caps a tenant at 60 calls/minute and 5 concurrent calls; the app minute
 /// cap is higher, so the live constraint is the tenant one. A transport that
-/// <i>trips</i> over either limit answers 429 plus <c>Retry-After</c>
-/// (REQUIREMENTS §5.3): this class is what honours that signal, refusing new
+/// <i>trips</i> over either limit answers 429 plus <c>Retry-After</c>:
+/// this class is what honours that signal, refusing new
 /// work until the window has passed rather than piling retries on a tenant
 /// already known to be over quota. Waiting in line is not the feature — the
 /// refusal is, because it protects the host's other work as well as Xero's.
@@ -27,7 +26,7 @@ namespace Renrelia.Hostpanel.Plugins.Xero.Vendor;
 public sealed class XeroRateGate : IDisposable
 {
     /// <summary>
-    /// Xero's tenant concurrency limit (REQUIREMENTS §18.4). Five callers in
+    /// Xero's tenant concurrency limit. Five callers in
     /// flight at once; the sixth waits here rather than earning a 429.
     /// </summary>
     public const int MaxConcurrentCalls = 5;
