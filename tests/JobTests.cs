@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Hostpanel.Sdk.Plugins.Accounting;
 using Hostpanel.Sdk.Plugins.Endpoints;
@@ -409,9 +410,9 @@ public sealed class JobTests
     }
 
     /// <summary>A sync row's fields, read as text or numbers.</summary>
-    private sealed class JsonElementView(System.Text.Json.JsonElement element)
+    private sealed class JsonElementView(JsonElement element)
     {
-        public string? this[string name] => element.GetProperty(name).ValueKind == System.Text.Json.JsonValueKind.Null ? null : element.GetProperty(name).ToString();
+        public string? this[string name] => element.GetProperty(name).ValueKind == JsonValueKind.Null ? null : element.GetProperty(name).ToString();
 
         public int Int(string name) => element.GetProperty(name).GetInt32();
     }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Text;
 using Hostpanel.Sdk.Plugins.Accounting;
 using Hostpanel.Sdk.Plugins.Endpoints;
@@ -154,7 +155,7 @@ public sealed class VendorRules
     {
         var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
         var reply = new HttpResponseMessage(HttpStatusCode.TooManyRequests);
-        reply.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromDays(2));
+        reply.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromDays(2));
         reply.Headers.TryAddWithoutValidation("X-MinLimit-Remaining", "-1");
         VendorResponse read = await GetAsync(Http(time, (_, _) => Task.FromResult<HttpResponseMessage?>(reply)).Http);
 

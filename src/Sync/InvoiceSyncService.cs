@@ -169,7 +169,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// </summary>
     /// <param name="document">The document.</param>
     /// <param name="extra">The payment the event just added, or null.</param>
-    private static System.Collections.Generic.List<BillingPayment> PaymentsOf(BillingDocument document, BillingPayment extra)
+    private static List<BillingPayment> PaymentsOf(BillingDocument document, BillingPayment extra)
     {
         var payments = document.Payments.ToList();
         // The event's payment is added only when the document does not already list that id, so a
@@ -186,7 +186,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// </summary>
     /// <param name="document">The document.</param>
     /// <param name="extra">The refund the event just added, or null.</param>
-    private static System.Collections.Generic.List<BillingRefund> RefundsOf(BillingDocument document, BillingRefund extra)
+    private static List<BillingRefund> RefundsOf(BillingDocument document, BillingRefund extra)
     {
         var refunds = document.Refunds.ToList();
         // The event's refund is added only when the document does not already list that id.
@@ -258,7 +258,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="document">The document.</param>
     /// <param name="payments">The payments the document is posted with.</param>
     /// <param name="refunds">The refunds the document is posted with.</param>
-    private SyncRecord Plan(SyncRecord existing, BillingDocument document, System.Collections.Generic.List<BillingPayment> payments, System.Collections.Generic.List<BillingRefund> refunds)
+    private SyncRecord Plan(SyncRecord existing, BillingDocument document, List<BillingPayment> payments, List<BillingRefund> refunds)
     {
         // A first pass starts at WrittenVersion 0 with the currency upper-cased and no steps done.
         var record = existing ?? new SyncRecord(document.Kind, document.DocumentId, document.Client.ClientId, document.Currency.ToUpperInvariant(), 0L, null, null, false, [], [], SyncState.Queued, 0, null, _timeProvider.GetUtcNow());
@@ -280,7 +280,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="refunds">The refunds the document is posted with.</param>
     /// <param name="voided">True when the document should be voided rather than written.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> RunAsync(SyncRecord record, BillingDocument document, System.Collections.Generic.List<BillingPayment> payments, System.Collections.Generic.List<BillingRefund> refunds, bool voided, CancellationToken ct)
+    private async Task<SyncRecord> RunAsync(SyncRecord record, BillingDocument document, List<BillingPayment> payments, List<BillingRefund> refunds, bool voided, CancellationToken ct)
     {
         // When the claim is refused, the record is returned just as saved, still Queued, and
         // nothing is sent.
@@ -374,7 +374,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="lines">The lines the document is posted with.</param>
     /// <param name="voided">True when the document should be voided rather than written.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> RunStepsAsync(SyncRecord record, BillingDocument document, System.Collections.Generic.List<BillingPayment> payments, CurrencyAccounts accounts, System.Collections.Generic.IReadOnlyList<LineDraft> lines, bool voided, CancellationToken ct)
+    private async Task<SyncRecord> RunStepsAsync(SyncRecord record, BillingDocument document, List<BillingPayment> payments, CurrencyAccounts accounts, IReadOnlyList<LineDraft> lines, bool voided, CancellationToken ct)
     {
         if (voided)
         {
@@ -423,7 +423,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="lines">The lines the document is posted with.</param>
     /// <param name="contactId">The Xero contact the document is posted against.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> SyncInvoiceAsync(SyncRecord record, BillingDocument document, System.Collections.Generic.List<BillingPayment> payments, CurrencyAccounts accounts, System.Collections.Generic.IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
+    private async Task<SyncRecord> SyncInvoiceAsync(SyncRecord record, BillingDocument document, List<BillingPayment> payments, CurrencyAccounts accounts, IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
     {
         var draft = DocumentBuilder.Invoice(document, contactId, lines);
         var hash = DocumentBuilder.Fingerprint(draft);
@@ -473,7 +473,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="lines">The lines the document is posted with.</param>
     /// <param name="contactId">The Xero contact the document is posted against.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> SyncCreditNoteAsync(SyncRecord record, BillingDocument document, System.Collections.Generic.IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
+    private async Task<SyncRecord> SyncCreditNoteAsync(SyncRecord record, BillingDocument document, IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
     {
         // Once the credit note exists in Xero, later versions only advance WrittenVersion. Its
         // content is never updated.
@@ -503,7 +503,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="payments">The payments the document is posted with.</param>
     /// <param name="accounts">The accounts the document is posted with.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> PostPaymentsAsync(SyncRecord record, BillingDocument document, System.Collections.Generic.List<BillingPayment> payments, CurrencyAccounts accounts, CancellationToken ct)
+    private async Task<SyncRecord> PostPaymentsAsync(SyncRecord record, BillingDocument document, List<BillingPayment> payments, CurrencyAccounts accounts, CancellationToken ct)
     {
         foreach (var payment in payments)
         {
@@ -556,7 +556,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="lines">The lines the document is posted with.</param>
     /// <param name="contactId">The Xero contact the document is posted against.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<SyncRecord> PostRefundsAsync(SyncRecord record, BillingDocument document, CurrencyAccounts accounts, System.Collections.Generic.IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
+    private async Task<SyncRecord> PostRefundsAsync(SyncRecord record, BillingDocument document, CurrencyAccounts accounts, IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
     {
         // This walks the record's refund entries rather than the event's refunds, so entries left
         // unpaid by an earlier run are retried. The list is copied because the record is replaced
@@ -604,7 +604,7 @@ public sealed class InvoiceSyncService : IDisposable
     /// <param name="lines">The lines the document is posted with.</param>
     /// <param name="contactId">The Xero contact the document is posted against.</param>
     /// <param name="ct">Cancellation for the vendor and store calls.</param>
-    private async Task<RefundEntry> CreateRefundCreditNoteAsync(BillingDocument document, RefundEntry refund, System.Collections.Generic.IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
+    private async Task<RefundEntry> CreateRefundCreditNoteAsync(BillingDocument document, RefundEntry refund, IReadOnlyList<LineDraft> lines, string contactId, CancellationToken ct)
     {
         // A null draft means the refund cannot be spread over the invoice lines, and it is
         // recorded as a failure.

@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Store;
 
@@ -30,9 +33,9 @@ public sealed class SyncRecordStore
     /// Enums are stored by name, so reordering members keeps old records readable, but renaming one
     /// makes those records fail to parse and read back as null.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new()
+    private static readonly JsonSerializerOptions Json = new()
     {
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
+        Converters = { new JsonStringEnumConverter() },
     };
 
     private readonly IPluginStore _store;
@@ -147,10 +150,10 @@ public sealed class SyncRecordStore
     /// </summary>
     private static string RecordKey(BillingDocumentKind kind, int documentId) =>
         (kind == BillingDocumentKind.Invoice ? InvoicePrefix : CreditNotePrefix)
-        + documentId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        + documentId.ToString(CultureInfo.InvariantCulture);
 
     private static string ContactKey(int clientId) =>
-        ContactPrefix + clientId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        ContactPrefix + clientId.ToString(CultureInfo.InvariantCulture);
 
     private static string ClaimKey(BillingDocumentKind kind, int documentId) =>
         ClaimPrefix + RecordKey(kind, documentId);
@@ -169,9 +172,9 @@ public sealed class SyncRecordStore
         try
         {
             // A stored JSON literal null also deserializes to null.
-            return System.Text.Json.JsonSerializer.Deserialize<T>(raw, Json);
+            return JsonSerializer.Deserialize<T>(raw, Json);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             // A hand-edited or otherwise corrupted record must degrade to
             // "unknown" rather than crash every action that reads it.
@@ -180,5 +183,5 @@ public sealed class SyncRecordStore
     }
 
     private Task WriteAsync<T>(string key, T value, CancellationToken ct) =>
-        _store.SetAsync(key, System.Text.Json.JsonSerializer.Serialize(value, Json), ct);
+        _store.SetAsync(key, JsonSerializer.Serialize(value, Json), ct);
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -144,7 +145,7 @@ public sealed class XeroHttp
         // Only the first value counts. NumberStyles.None admits no sign or space, so "-1", " 5" or
         // an overflowing count read as null.
         return response.Headers.TryGetValues(name, out var values)
-            && int.TryParse(values.FirstOrDefault(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int parsed)
+            && int.TryParse(values.FirstOrDefault(), NumberStyles.None, CultureInfo.InvariantCulture, out int parsed)
                 ? parsed
                 : null;
     }
