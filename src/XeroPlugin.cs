@@ -269,7 +269,7 @@ namespace Renrelia.Hostpanel.Plugins.Xero
         {
             // Xero's intent-to-receive check and every wrong signature get the
             // same 401. The signature covers exactly the bytes the host read.
-            string signatureHeader = call.Headers.TryGetValue("x-xero-signature", out IReadOnlyList<string> values) && values.Count == 1 ? values[0] : null;
+            string signatureHeader = call.Headers.TryGetValue(WebhookSignature.HeaderName, out IReadOnlyList<string> values) && values.Count == 1 ? values[0] : null;
             // A missing or repeated x-xero-signature header reaches the check as null, and so
             // falls into the same 401.
             if (!WebhookSignature.IsValid(_webhookKey, call.Body.Span, signatureHeader))

@@ -116,7 +116,7 @@ public static class DocumentBuilder
             // cents. The last booked line takes whatever is left, so the shares add up exactly to
             // refund.Amount. Example: 10.00 over three lines of 30 each gives 3.33, 3.33 and 10.00
             // - 6.66 = 3.34.
-            decimal amount = last ? refund.Amount - remainder : Math.Round(refund.Amount * gross[index] / grossTotal, 2, MidpointRounding.AwayFromZero);
+            decimal amount = last ? refund.Amount - remainder : Math.Round(refund.Amount * gross[index] / grossTotal, MoneyDecimals, MidpointRounding.AwayFromZero);
             // Zero shares and lines with no positive gross get no credit line, and so take nothing
             // from the remainder.
             if (amount == 0m || gross[index] <= 0m || index > lastBookedLine)
@@ -128,7 +128,7 @@ public static class DocumentBuilder
 
             // The invoice line's tax is scaled by the refunded fraction of its gross. Example: a
             // line of gross 110 with tax 10 and a share of 11 gives tax 1.00.
-            decimal taxAmount = Math.Round(invoiceLines[index].TaxAmount * amount / gross[index], 2, MidpointRounding.AwayFromZero);
+            decimal taxAmount = Math.Round(invoiceLines[index].TaxAmount * amount / gross[index], MoneyDecimals, MidpointRounding.AwayFromZero);
             // Account code and tax type are copied from the invoice line, so the refund books
             // against what the invoice booked.
             drafts.Add(new LineDraft(description, 1m, amount, 0m, invoiceLines[index].AccountCode, invoiceLines[index].TaxType, taxAmount));

@@ -297,13 +297,13 @@ public sealed class InvoiceSyncService : IDisposable
             // being written.
             if (accounts is null && !voided)
             {
-                return await FailAsync(record, "currencyNotMapped", document.Currency.ToUpperInvariant(), ct);
+                return await FailAsync(record, SyncErrorCodes.CurrencyNotMapped, document.Currency.ToUpperInvariant(), ct);
             }
             // Every payment and refund must share the document's currency, ignoring case. Voiding
             // skips this check.
             if (!voided && (payments.Exists(payment => !SameCurrency(payment.Currency, document.Currency)) || refunds.Exists(refund => !SameCurrency(refund.Currency, document.Currency))))
             {
-                return await FailAsync(record, "currencyMismatch", document.Currency.ToUpperInvariant(), ct);
+                return await FailAsync(record, SyncErrorCodes.CurrencyMismatch, document.Currency.ToUpperInvariant(), ct);
             }
             try
             {
@@ -314,7 +314,7 @@ public sealed class InvoiceSyncService : IDisposable
             }
             catch (TaxNotMappedException exception)
             {
-                return await FailAsync(record, "taxNotMapped", AccountingReplyReader.Shorten(exception.Message), ct);
+                return await FailAsync(record, SyncErrorCodes.TaxNotMapped, AccountingReplyReader.Shorten(exception.Message), ct);
             }
             catch (SyncHaltException halt)
             {
@@ -326,7 +326,7 @@ public sealed class InvoiceSyncService : IDisposable
                 // A credit note without a Xero id yet only means its own sync has not run, so the
                 // run is queued rather than failed. Every other halt code is recorded as a
                 // failure.
-                if (halt.Code == "creditNotePending")
+                if (halt.Code == SyncErrorCodes.CreditNotePending)
                 {
                     return await QueueAsync(recorded, halt.Code, ct);
                 }
@@ -341,9 +341,9 @@ public sealed class InvoiceSyncService : IDisposable
                 // fault is treated as passing and queued for another run.
                 return exception.Fault switch
                 {
-                    XeroFault.Rejected => await FailAsync(recorded, "vendorRejected", exception.VendorMessage, ct),
-                    XeroFault.NotConnected => await FailAsync(recorded, "notConnected", null, ct),
-                    _ => await QueueAsync(recorded, "vendorUnavailable", ct),
+                    XeroFault.Rejected => await FailAsync(recorded, SyncErrorCodes.VendorRejected, exception.VendorMessage, ct),
+                    XeroFault.NotConnected => await FailAsync(recorded, SyncErrorCodes.NotConnected, null, ct),
+                    _ => await QueueAsync(recorded, SyncErrorCodes.VendorUnavailable, ct),
                 };
             }
             // A reversal that could not be matched leaves the record Failed even though every step
@@ -351,7 +351,7 @@ public sealed class InvoiceSyncService : IDisposable
             var unmatched = record.Payments.FirstOrDefault(payment => payment.Unmatched);
             record = unmatched is null
                 ? record with { State = SyncState.Synced, LastError = null, UpdatedAt = _timeProvider.GetUtcNow() }
-                : record with { State = SyncState.Failed, LastError = new SyncError("reversalUnmatched", string.Create(CultureInfo.InvariantCulture, $"payment entry {unmatched.PaymentId}"), _timeProvider.GetUtcNow()), UpdatedAt = _timeProvider.GetUtcNow() };
+                : record with { State = SyncState.Failed, LastError = new SyncError(SyncErrorCodes.ReversalUnmatched, string.Create(CultureInfo.InvariantCulture, $"payment entry {unmatched.PaymentId}"), _timeProvider.GetUtcNow()), UpdatedAt = _timeProvider.GetUtcNow() };
             await _records.SaveAsync(record, ct);
             _logger.LogInformation("{Kind} {DocumentId} is in step with Xero ({State}).", record.Kind, record.DocumentId, record.State);
             return record;
@@ -592,7 +592,7 @@ public sealed class InvoiceSyncService : IDisposable
         var creditNote = await _records.GetAsync(BillingDocumentKind.CreditNote, hostCreditNoteId, ct);
         // No record, or a record without a Xero id, halts the run as creditNotePending, which is
         // queued.
-        var xeroId = creditNote?.XeroId ?? throw new SyncHaltException("creditNotePending", string.Create(CultureInfo.InvariantCulture, $"credit note {hostCreditNoteId}"));
+        var xeroId = creditNote?.XeroId ?? throw new SyncHaltException(SyncErrorCodes.CreditNotePending, string.Create(CultureInfo.InvariantCulture, $"credit note {hostCreditNoteId}"));
         return refund with { XeroCreditNoteId = xeroId };
     }
 
@@ -608,7 +608,7 @@ public sealed class InvoiceSyncService : IDisposable
     {
         // A null draft means the refund cannot be spread over the invoice lines, and it is
         // recorded as a failure.
-        var draft = DocumentBuilder.RefundCreditNote(document, refund, contactId, lines) ?? throw new SyncHaltException("refundNotAllocatable", string.Create(CultureInfo.InvariantCulture, $"refund {refund.RefundId}"));
+        var draft = DocumentBuilder.RefundCreditNote(document, refund, contactId, lines) ?? throw new SyncHaltException(SyncErrorCodes.RefundNotAllocatable, string.Create(CultureInfo.InvariantCulture, $"refund {refund.RefundId}"));
         var existing = await _xero.FindCreditNoteAsync(draft.Number, ct);
         var xeroId = existing ?? await _xero.CreateCreditNoteAsync(draft, IdempotencyKeys.RefundCreditNote(document.DocumentId, refund.RefundId), ct);
         return refund with { XeroCreditNoteId = xeroId };
