@@ -118,9 +118,8 @@ public sealed class BackfillService : IDisposable
             // from the old cursor.
             foreach (var document in page.Documents)
             {
-                BackfillState current = state;
                 SyncResult result = await _sync.ApplyAsync(document, ct);
-                state = Count(current, result);
+                state = Count(state, result);
             }
 
             // The cursor moves only after every document on the page was applied.

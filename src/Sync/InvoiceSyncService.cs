@@ -609,8 +609,7 @@ public sealed class InvoiceSyncService : IDisposable
         // A null draft means the refund cannot be spread over the invoice lines, and it is
         // recorded as a failure.
         var draft = DocumentBuilder.RefundCreditNote(document, refund, contactId, lines) ?? throw new SyncHaltException(SyncErrorCodes.RefundNotAllocatable, string.Create(CultureInfo.InvariantCulture, $"refund {refund.RefundId}"));
-        var existing = await _xero.FindCreditNoteAsync(draft.Number, ct);
-        var xeroId = existing ?? await _xero.CreateCreditNoteAsync(draft, IdempotencyKeys.RefundCreditNote(document.DocumentId, refund.RefundId), ct);
+        var xeroId = await _xero.FindCreditNoteAsync(draft.Number, ct) ?? await _xero.CreateCreditNoteAsync(draft, IdempotencyKeys.RefundCreditNote(document.DocumentId, refund.RefundId), ct);
         return refund with { XeroCreditNoteId = xeroId };
     }
 

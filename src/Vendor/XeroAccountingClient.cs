@@ -378,7 +378,7 @@ public sealed class XeroAccountingClient
     {
         // Any line mode other than Inclusive goes out as Exclusive. Every document is sent already
         // authorised.
-        var member = new Dictionary<string, object?>
+        return new Dictionary<string, object?>
         {
             ["Type"] = type,
             ["Contact"] = new Dictionary<string, object?> { ["ContactID"] = draft.ContactId },
@@ -390,8 +390,6 @@ public sealed class XeroAccountingClient
             ["LineAmountTypes"] = draft.LineAmounts == LineAmountMode.Inclusive ? "Inclusive" : "Exclusive",
             ["LineItems"] = draft.Lines.Select(LinePayload).ToArray(),
         };
-
-        return member;
     }
 
     private static Dictionary<string, object?> LinePayload(LineDraft line)
