@@ -15,7 +15,7 @@ public static class SettingKeys
     /// <summary>The OAuth redirect address.</summary>
     public const string RedirectUri = "redirectUri";
 
-    /// <summary>The shared secret embedded in the webhook path.</summary>
+    /// <summary>The shared secret Xero signs webhook bodies with.</summary>
     public const string WebhookKey = "webhookKey";
 
     /// <summary>The key that protects stored OAuth tokens.</summary>

@@ -26,8 +26,8 @@ public static class IdempotencyKeys
     /// <summary>The contact update key. Each billing-contact revision gets its own key, so a
     /// changed name or tax number reaches Xero instead of replaying the original key.</summary>
     /// <param name="clientId">The client the contact represents.</param>
-    /// <param name="documentCode">The code identifying the contact being updated.</param>
-    /// <param name="version">The client's billing-contact version at the time of the sync.</param>
+    /// <param name="documentCode">The code of the document, and the client's details, that brought the change.</param>
+    /// <param name="version">The version of that document.</param>
     public static string ContactUpdate(int clientId, string documentCode, long version) =>
         Build($"contact-{clientId}-{documentCode}-v{version}");
 

@@ -1,9 +1,8 @@
 namespace Renrelia.Hostpanel.Plugins.Xero.Vendor;
 
 /// <summary>
-/// Raw HTTP response for vendor-mappers.
-/// Exists so vendor methods are testable as pure functions without driving
-/// HttpClient / VendorHttpClientFactory.Build at every test call site.
+/// Raw HTTP response as XeroHttp read it, for the reply readers and the rate gate.
+/// Holds no HttpResponseMessage, so those read plain values.
 /// </summary>
 /// <param name="Status">HTTP status code (e.g. 200, 404, 429).</param>
 /// <param name="Body">Raw response body bytes (UTF-8 JSON).</param>

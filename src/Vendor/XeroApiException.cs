@@ -37,6 +37,9 @@ public sealed class XeroApiException : Exception
     /// </summary>
     public XeroFault Fault { get; }
 
+    /// <summary>
+    /// What the vendor service said about a call it refused, or null.
+    /// </summary>
     public string? VendorMessage { get; }
 
     /// <summary>
