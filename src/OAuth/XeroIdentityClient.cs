@@ -61,7 +61,7 @@ public sealed class XeroIdentityClient
             return document.RootElement.EnumerateArray()
                 .Select(item => new XeroTenant(
                     item.GetProperty("tenantId").GetString(),
-                    item.TryGetProperty("tenantName", out JsonElement name) && name.ValueKind == JsonValueKind.String ? name.GetString() : null,
+                    AccountingReplyReader.TextOf(item, "tenantName"),
                     item.GetProperty("tenantType").GetString()))
                 .ToList();
         }
@@ -119,8 +119,8 @@ public sealed class XeroIdentityClient
         {
             using var document = JsonDocument.Parse(body);
             return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("error", out JsonElement error) && error.ValueKind == JsonValueKind.String
-                ? AccountingReplyReader.Shorten(error.GetString())
+                && AccountingReplyReader.TextOf(document.RootElement, "error") is { } error
+                ? AccountingReplyReader.Shorten(error)
                 : null;
         }
         catch (JsonException)
