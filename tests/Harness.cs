@@ -72,7 +72,7 @@ internal sealed class Harness : IDisposable
     public async Task<PluginReply> ConnectAsync(string consent = "&share=Demo%20Company")
     {
         PluginReply authorize = await CallAsync(PluginArea.Admin, "POST", "/connection/authorize");
-        string url = JsonDocument.Parse(authorize.Body).RootElement.GetProperty("authorizeUrl").GetString()!;
+        string url = Json(authorize).GetProperty("authorizeUrl").GetString()!;
         using var browser = new HttpClient(Xero, disposeHandler: false);
         using HttpResponseMessage page = await browser.GetAsync(url + consent);
         return await CallAsync(PluginArea.Public, "GET", "/oauth/callback", page.Headers.Location!.Query);
